@@ -1,0 +1,3 @@
+namespace SOLNOTEC.Support {
+    public delegate void SOLNOTECAnalogChanged(ushort value);
+}
