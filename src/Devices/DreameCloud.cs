@@ -279,7 +279,7 @@ namespace SOLNOTEC.Devices
         }
 
         /// <summary>Read a list of {siid, piid} properties in one call.
-        /// Answers keyed by siid:piid; a refused one is simply absent.</summary>
+        /// Answers keyed by siid.piid; a refused one is simply absent.</summary>
         public Dictionary<string, JToken> getProperties(DreameRobotInfo robot, IEnumerable<int[]> props, out string error)
         {
             onConsole?.Invoke($"Dreame.getProperties: {robot.name}");
@@ -290,7 +290,7 @@ namespace SOLNOTEC.Devices
             var values = new Dictionary<string, JToken>();
             foreach (var item in result)
                 if (DreameText.str(item["code"]) == "0" || item["code"] == null)
-                    if (item["value"] != null) values[$"{DreameText.str(item["siid"])}:{DreameText.str(item["piid"])}"] = item["value"];
+                    if (item["value"] != null) values[$"{DreameText.str(item["siid"])}.{DreameText.str(item["piid"])}"] = item["value"];
             return values;
         }
 
@@ -407,7 +407,7 @@ namespace SOLNOTEC.Devices
                     var http = gettingHttp();
                     if (http == null) { r.error = "the cloud connection is gone"; return r; }
 
-                    raw = http.postString(baseAddress() + "/api" + path, signed ?? string.Empty, headers(true), "https");
+                    raw = http.postString(baseAddress() + "/api" + path, signed ?? string.Empty, headers(true), "application/json");
                     r.answered = http.Answered;
                     r.status = http.Status;
                     if (!http.Answered) { r.error = "the cloud never answered: " + http.NoAnswerReason; return r; }
