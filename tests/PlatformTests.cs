@@ -170,6 +170,24 @@ namespace Dreame.Tests
 		}
 
 		[Fact]
+		public void removedRobotIsPairedAgainOnItsNextChange()
+		{
+			using (var stand = cloud())
+			using (var host = new Host())
+			{
+				host.submit(stand.address);
+				var robot = host.robot("1001");
+				robot.Remove();
+				Assert.NotNull(robot.Invoke("start"));
+				stand.set("1001", "3.1", 50);
+				waitFor(() => { lock (host.robots) return host.robots["1001"] != robot; });
+				Assert.Contains("50% battery", text(host.robot("1001"), "details"));
+				stand.set("1001", "2.2", 12);
+				waitFor(() => { lock (host.alerts) return host.alerts.Count == 1; });
+			}
+		}
+
+		[Fact]
 		public void unlicensedApplianceRefusesActions()
 		{
 			using (var stand = cloud())
