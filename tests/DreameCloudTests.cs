@@ -97,16 +97,22 @@ namespace Dreame.Tests {
 
         [Fact]
         public void PolledPropertiesReachTheVacuum() {
-            answer(api + "iotstatus/action-10/api/v3", 200, "{\"code\":0,\"success\":true,\"data\":{\"result\":["
+            answer(api + "iotstatus/action-10000/api/v3", 200, "{\"code\":0,\"success\":true,\"data\":{\"result\":["
                 + "{\"siid\":2,\"piid\":1,\"code\":0,\"value\":1},{\"siid\":3,\"piid\":1,\"code\":0,\"value\":77},{\"siid\":4,\"piid\":4,\"code\":-1}]}}");
-            DreameVacuum v = new DreameVacuum(new DreameRobotInfo { did = "d1", model = "dreame.robot.r2228", host = "10.0.0.9" });
+            DreameVacuum v = new DreameVacuum(new DreameRobotInfo { did = "d1", model = "dreame.robot.r2228", host = "10.0.0.9", owner = "10000.mt.eu.iot.example.com:19973" });
 
             Assert.True(v.apply(cloud.getProperties(v.info, DreameVacuum.stateProps, out string error)));
             Assert.Equal(string.Empty, error);
             Assert.Equal(SOLNOTECApplianceStatus.running, v.status);
             Assert.Equal(77, v.battery);
-            Assert.StartsWith(api + "iotstatus/action-10/api/v3 application/json", seen[0]);
+            Assert.StartsWith(api + "iotstatus/action-10000/api/v3 application/json", seen[0]);
             Assert.Contains("\"method\":\"get_properties\"", seen[0]);
+        }
+
+        [Fact]
+        public void ObjectNameSentAsListTextGivesItsFirstEntry() {
+            answer(api + "iotuserdata/getDeviceData", 200, "{\"code\":0,\"success\":true,\"data\":[{\"key\":\"5.1\",\"value\":\"[\\\"map/d1/current,k\\\",\\\"x\\\"]\"}]}");
+            Assert.Equal("map/d1/current,k", cloud.objectName(new DreameRobotInfo { did = "d1" }));
         }
 
         [Fact]

@@ -102,7 +102,7 @@ namespace Dreame.Tests {
             d.setStart();
 
             string resume = "action {\"did\":\"d1\",\"siid\":2,\"aiid\":1,\"in\":[]}";
-            Assert.Equal(new[] { resume, "action {\"did\":\"d1\",\"siid\":4,\"aiid\":1,\"in\":[{\"piid\":1,\"value\":18},{\"piid\":10,\"value\":\"{\\\"areas\\\":[[5,1,2,2,1]]}\"}]}", resume }, sent.GetRange(1, 3));
+            Assert.Equal(new[] { resume, "action {\"did\":\"d1\",\"siid\":4,\"aiid\":1,\"in\":[{\"piid\":1,\"value\":18},{\"piid\":10,\"value\":\"{\\\"selects\\\":[[5,1,2,2,1]]}\"}]}", resume }, sent.GetRange(1, 3));
         }
     }
 }

@@ -251,7 +251,7 @@ namespace SOLNOTEC.Devices
         {
             onConsole?.Invoke($"Dreame.send: {robot.name} {method} {parameters?.ToString(Formatting.None)}");
             error = string.Empty;
-            var host = robot.host.Length > 0 ? "-" + robot.host.Split('.')[0] : string.Empty;
+            var host = robot.owner.Length > 0 ? "-" + robot.owner.Split('.')[0] : string.Empty;
 
             // Up to two tries, each with a fresh id; the second only when the
             // cloud reported success but gave no result.
@@ -311,7 +311,7 @@ namespace SOLNOTEC.Devices
 
             // the value may itself arrive as encoded JSON text
             var raw = DreameText.str(value);
-            if (raw.StartsWith("\"", StringComparison.Ordinal))
+            if (raw.StartsWith("[", StringComparison.Ordinal))
                 try { return DreameText.str(JArray.Parse(raw).FirstOrDefault()); }
                 catch { return string.Empty; }
             return raw;

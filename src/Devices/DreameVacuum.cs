@@ -503,7 +503,7 @@ namespace SOLNOTEC.Devices {
             spot = new JArray();
             spot.Add(new JArray(room, 1, suction, water, 1));
             JObject obj = new JObject();
-            obj.Add("areas", spot);
+            obj.Add("selects", spot);
             string commandJson = obj.ToString(Formatting.None);
             call(4, 1, new JArray(
                 new JObject() { { "piid", 1 }, { "value", 18 } },

@@ -202,7 +202,7 @@ namespace DreameStandIn {
                     return (200, new JObject { ["code"] = "80001", ["success"] = false, ["message"] = "device offline" }.ToString(Formatting.None));
                 } else if (path == "iotuserdata/getDeviceInfo") {
                     data = new JObject { ["localip"] = "127.0.0.1", ["bindDomain"] = uid };
-                } else if (path.StartsWith("iotstatus/action") && path.EndsWith("/api/v3")) {
+                } else if (path == $"iotstatus/action-{uid.Split('.')[0]}/api/v3") {   // routed by the bind domain's prefix
                     data = new JObject { ["result"] = command(robot, json["data"]) };
                 } else if (path == "iotuserdata/getDeviceData") {
                     data = new JArray(new JObject { ["key"] = "5.1", ["value"] = $"map/{robot["did"]}/current" });
@@ -241,7 +241,7 @@ namespace DreameStandIn {
 
             case "action":
                 var done = actionResult((int)parameters["siid"], (int)parameters["aiid"]);
-                if (done == null) {
+                if (done == null || (int)parameters["siid"] * 100 + (int)parameters["aiid"] == 401 && !roomList(parameters["in"])) {
                     return new JObject { ["code"] = -1 };
                 }
                 store(robot, done);
@@ -256,13 +256,19 @@ namespace DreameStandIn {
         private static JObject actionResult(int siid, int aiid) {
             switch (siid * 100 + aiid) {
             case 201: return new JObject { ["2.1"] = 1, ["4.7"] = 0 };      // start / resume: sweeping
-            case 401: return new JObject { ["2.1"] = 107 };   // room clean
+            case 401: return new JObject { ["2.1"] = 107 };                 // room clean
             case 202: return new JObject { ["2.1"] = 3 };                   // pause
             case 402: return new JObject { ["2.1"] = 2 };                   // stop: idle
             case 301: return new JObject { ["2.1"] = 8 };                   // dock: returning
             case 701: return new JObject();                                 // locate
             default: return null;
             }
+        }
+
+        /// <summary>Whether a room clean names its rooms under "selects" in piid 10.</summary>
+        private static bool roomList(JToken inner) {
+            var rooms = inner?.FirstOrDefault(p => (int)p["piid"] == 10)?["value"];
+            return rooms != null && JObject.Parse((string)rooms)["selects"] is JArray;
         }
 
         private JObject find(string did) {
