@@ -122,8 +122,10 @@ namespace Dreame.Tests {
         [Fact]
         public void AnalogRaiseLowerStopAtTheLimitsAndRampReachesItsTarget() {
             using (SOLNOTECAnalog analog = new SOLNOTECAnalog { Max = 3, startTimer = 10, incrementTimer = 10 }) {
+                int told = -1;
+                analog.onAnalog += value => told = value;
                 analog.Raise(true);
-                Assert.True(waitFor(() => analog.uShortValue == 3, 2000));
+                Assert.True(waitFor(() => told == 3, 2000));
                 Thread.Sleep(150);
                 Assert.Equal(3, analog.uShortValue);
                 analog.Raise(false);
@@ -136,7 +138,9 @@ namespace Dreame.Tests {
 
                 // about 2 s whatever the distance
                 analog.Ramp(60);
-                Assert.True(waitFor(() => analog.uShortValue == 60, 3500));
+                Assert.True(waitFor(() => told == 60, 3500));
+                analog.Ramp(65535);
+                Assert.True(waitFor(() => told == 65535, 3500));
             }
         }
     }

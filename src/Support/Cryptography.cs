@@ -374,36 +374,40 @@ namespace SOLNOTEC.Support
 					this._OperationTimer.AutoReset = true;
 					this._OperationTimer.Elapsed += delegate (object o, System.Timers.ElapsedEventArgs e)
 					{
-						if (this._OperationId != id)
+						lock (this.propsLock)
 						{
-							return;
-						}
-						if (adjustUp)
-						{
-							if ((ushort)(this._uShortValue + increment) >= target)
+							if (this._OperationId != id)
+							{
+								return;
+							}
+							if (adjustUp)
+							{
+								if (this._uShortValue + increment >= target)
+								{
+									this.privateStopTimer();
+									this.privateSetValue(target);
+								}
+								else
+								{
+									this.privateSetValue((ushort)(this._uShortValue + increment));
+								}
+							}
+							else if (this._uShortValue < (ushort)increment)
+							{
+								this.privateStopTimer();
+								this.privateSetValue(target);
+							}
+							else if ((ushort)(this._uShortValue - increment) <= target)
 							{
 								this.privateStopTimer();
 								this.privateSetValue(target);
 							}
 							else
 							{
-								this.privateSetValue((ushort)(this._uShortValue + increment));
+								this.privateSetValue((ushort)(this._uShortValue - increment));
 							}
 						}
-						else if (this._uShortValue < (ushort)increment)
-						{
-							this.privateStopTimer();
-							this.privateSetValue(target);
-						}
-						else if ((ushort)(this._uShortValue - increment) <= target)
-						{
-							this.privateStopTimer();
-							this.privateSetValue(target);
-						}
-						else
-						{
-							this.privateSetValue((ushort)(this._uShortValue - increment));
-						}
+						this.privateRaiseOutput();
 					};
 					this._OperationTimer.Start();
 					return;
@@ -527,21 +531,24 @@ namespace SOLNOTEC.Support
 					this._OperationTimer.AutoReset = false;
 					this._OperationTimer.Elapsed += delegate (object o, System.Timers.ElapsedEventArgs e)
 					{
-						if ((this._OperationId == id) && this.GoOffWithRaise(RaiseFlag))
+						lock (this.propsLock)
 						{
-							int to = (int)((RaiseFlag ? (this.Min - this._uShortValue) : (this.Max - this._uShortValue)) * this.incrementTimer);
-							if (to < 0)
+							if ((this._OperationId == id) && this.GoOffWithRaise(RaiseFlag))
 							{
-								to = -to;
+								int to = (int)((RaiseFlag ? (this.Min - this._uShortValue) : (this.Max - this._uShortValue)) * this.incrementTimer);
+								if (to < 0)
+								{
+									to = -to;
+								}
+								if (to > (10 * this.incrementTimer))
+								{
+									to = 10 * this.incrementTimer;
+								}
+								this._OperationTimer.Interval = to;
+								this._OperationTimer.Start();
 							}
-							if (to > (10 * this.incrementTimer))
-							{
-								to = 10 * this.incrementTimer;
-							}
-							this._OperationTimer.Interval = to;
-							this._OperationTimer.Start();
-							return;
 						}
+						this.privateRaiseOutput();
 					};
 					this._OperationTimer.Start();
 				}
