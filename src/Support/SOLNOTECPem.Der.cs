@@ -3,14 +3,14 @@ using System;
 namespace SOLNOTEC.Support {
     public static partial class SOLNOTECPem {
         /// <summary>
-        /// DER reader over ebz from position eca. Wrong tags and truncated data throw
+        /// DER reader over data, reading on from position. Wrong tags and truncated data throw
         /// FormatException.
         /// </summary>
-        private sealed partial class hk {
+        private sealed partial class DerReader {
             /// <summary>
             /// Enters a constructed element: positions at its content.
             /// </summary>
-            public void ecb(int tag) {
+            public void enter(int tag) {
                 expect(tag);
                 length();
             }
@@ -18,8 +18,8 @@ namespace SOLNOTEC.Support {
             /// <summary>
             /// Reads an INTEGER without its leading sign byte.
             /// </summary>
-            public byte[] fml() {
-                byte[] value = fmm(2);
+            public byte[] readInteger() {
+                byte[] value = read(2);
                 if (value.Length > 1 && value[0] == 0) {
                     byte[] trimmed = new byte[value.Length - 1];
                     Buffer.BlockCopy(value, 1, trimmed, 0, trimmed.Length);
@@ -32,21 +32,21 @@ namespace SOLNOTEC.Support {
             /// <summary>
             /// Skips one element of any tag.
             /// </summary>
-            public void fmk() {
+            public void skip() {
                 next();
                 int count = length();
-                eca += count;
+                position += count;
             }
 
             /// <summary>
             /// Returns the content of one element of the given tag.
             /// </summary>
-            public byte[] fmm(int tag) {
+            public byte[] read(int tag) {
                 expect(tag);
                 int count = length();
                 byte[] value = new byte[count];
-                Buffer.BlockCopy(ebz, eca, value, 0, count);
-                eca += count;
+                Buffer.BlockCopy(data, position, value, 0, count);
+                position += count;
                 return value;
             }
 
@@ -74,7 +74,7 @@ namespace SOLNOTEC.Support {
                     }
                 }
 
-                if (value > ebz.Length - eca) {
+                if (value > data.Length - position) {
                     throw new FormatException("DER data truncated");
                 }
 
@@ -82,11 +82,11 @@ namespace SOLNOTEC.Support {
             }
 
             private int next() {
-                if (eca >= ebz.Length) {
+                if (position >= data.Length) {
                     throw new FormatException("DER data truncated");
                 }
 
-                return ebz[eca++];
+                return data[position++];
             }
         }
     }

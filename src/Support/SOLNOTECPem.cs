@@ -88,29 +88,29 @@ namespace SOLNOTEC.Support {
             if ((pem ?? string.Empty).Contains(ae.lb(101847438))) {
                 bytes = der(pem, ae.lb(101847442));
             } else {
-                SOLNOTECPem.hk reader = new SOLNOTECPem.hk(der(pem, ae.lb(101847160)));
+                DerReader reader = new DerReader(der(pem, ae.lb(101847160)));
                 // 48 is the DER SEQUENCE tag; this branch unwraps the key from an outer structure
                 // before the key sequence below is parsed.
-                reader.ecb(48);
-                reader.fml();
-                reader.fmk();
-                bytes = reader.fmm(4);
+                reader.enter(48);
+                reader.readInteger();
+                reader.skip();
+                bytes = reader.read(4);
             }
 
-            SOLNOTECPem.hk sequence = new SOLNOTECPem.hk(bytes);
-            sequence.ecb(48);
+            DerReader sequence = new DerReader(bytes);
+            sequence.enter(48);
             // The leading version integer is discarded. The reads that follow must keep the RSA
             // private key field order: modulus, public exponent, private exponent, p, q, dp, dq,
             // coefficient.
-            sequence.fml();
-            byte[] modulus = sequence.fml();
-            byte[] exponent = sequence.fml();
-            byte[] privateExponent = sequence.fml();
-            byte[] p = sequence.fml();
-            byte[] q = sequence.fml();
-            byte[] dp = sequence.fml();
-            byte[] dq = sequence.fml();
-            byte[] inverseQ = sequence.fml();
+            sequence.readInteger();
+            byte[] modulus = sequence.readInteger();
+            byte[] exponent = sequence.readInteger();
+            byte[] privateExponent = sequence.readInteger();
+            byte[] p = sequence.readInteger();
+            byte[] q = sequence.readInteger();
+            byte[] dp = sequence.readInteger();
+            byte[] dq = sequence.readInteger();
+            byte[] inverseQ = sequence.readInteger();
             // RSAParameters expects D to be as long as the modulus and the CRT values half that.
             // DER integers drop leading zeros, so a 256-byte modulus gives half 128, and a
             // 127-byte p gets one zero byte in front.
@@ -140,11 +140,11 @@ namespace SOLNOTEC.Support {
             return bytes;
         }
 
-        private sealed partial class hk {
-            private readonly byte[] ebz;
-            private int eca;
-            public hk(byte[] data) {
-                ebz = data;
+        private sealed partial class DerReader {
+            private readonly byte[] data;
+            private int position;
+            public DerReader(byte[] data) {
+                this.data = data;
             }
         }
     }
