@@ -37,7 +37,7 @@ namespace SOLNOTEC.Support {
         private static readonly object queuesLock = new object();
         private static readonly object sharedScope = new object();
         private readonly object sync = new object();
-        private static readonly Dictionary<object, hl> queues = new Dictionary<object, hl>();
+        private static readonly Dictionary<object, PollQueue> queues = new Dictionary<object, PollQueue>();
         private static readonly ConditionalWeakTable<object, object> released = new ConditionalWeakTable<object, object>();
         public void Start(int seconds) {
             onConsole?.Invoke(string.Format(ae.lb(101847114), seconds));
@@ -88,7 +88,7 @@ namespace SOLNOTEC.Support {
                 this.arm(currentInterval);
             }
 
-            ThreadPool.QueueUserWorkItem(new WaitCallback(pollNowCallback));
+            ThreadPool.QueueUserWorkItem(pollNowCallback);
         }
 
         private static object scopeKey(object owner) {
@@ -97,28 +97,28 @@ namespace SOLNOTEC.Support {
             return owner != null && !released.TryGetValue(owner, out object value) ? owner : sharedScope;
         }
 
-        private static hl queueFor(object owner) {
-            hm holder = new hm();
+        private static PollQueue queueFor(object owner) {
+            QueueRunner holder = new QueueRunner();
             lock (queuesLock) {
                 object key = scopeKey(owner);
-                if (queues.TryGetValue(key, out holder.ecw)) {
-                    return holder.ecw;
+                if (queues.TryGetValue(key, out holder.pollQueue)) {
+                    return holder.pollQueue;
                 }
 
-                holder.ecw = new hl();
+                holder.pollQueue = new PollQueue();
                 object previous = SOLNOTECPolling.ambient;
                 // The queue is constructed with ambient set to its owner, or null for the shared
                 // queue, and the old value is restored afterwards.
                 SOLNOTECPolling.ambient = key == sharedScope ? null : owner;
                 try {
-                    holder.ecw.ect = new PCQueue<Action>(ae.lb(101847293), ThreadPriority.BelowNormal, 1000);
+                    holder.pollQueue.worker = new PCQueue<Action>(ae.lb(101847293), ThreadPriority.BelowNormal, 1000);
                 } finally {
                     SOLNOTECPolling.ambient = previous;
                 }
 
-                holder.ecw.ect.onDequeued = new Action<Action>(holder.ecx);
-                queues[key] = holder.ecw;
-                return holder.ecw;
+                holder.pollQueue.worker.onDequeued = holder.run;
+                queues[key] = holder.pollQueue;
+                return holder.pollQueue;
             }
         }
 
@@ -126,7 +126,7 @@ namespace SOLNOTEC.Support {
             lock (queuesLock) {
                 // queueFor takes queuesLock again, which is allowed because Monitor locks are
                 // reentrant.
-                return queueFor(owner).ect.TryEnqueue(action);
+                return queueFor(owner).worker.TryEnqueue(action);
             }
         }
 
@@ -144,39 +144,39 @@ namespace SOLNOTEC.Support {
                     released.Add(scope, sharedScope);
                 }
 
-                if (!queues.TryGetValue(scope, out hl queue)) {
+                if (!queues.TryGetValue(scope, out PollQueue queue)) {
                     return;
                 }
 
                 queues.Remove(scope);
-                queue.ect.Stop(false);
+                queue.worker.Stop(false);
             }
         }
 
         private static bool recoverStuck(object owner) {
             lock (queuesLock) {
                 object key = scopeKey(owner);
-                hl queue;
-                if (!queues.TryGetValue(key, out queue) || Volatile.Read(ref queue.ecu) == 0) {
+                PollQueue queue;
+                if (!queues.TryGetValue(key, out queue) || Volatile.Read(ref queue.busy) == 0) {
                     return false;
                 }
 
-                // A queue counts as stuck when ecu is nonzero and ecv lies at least stuckSeconds
-                // in the past. In unchecked int arithmetic the TickCount difference stays correct
+                // A queue counts as stuck when busy is nonzero and startTick lies at least
+                // stuckSeconds in the past. In unchecked int arithmetic the TickCount difference stays correct
                 // across wraparound.
-                if ((Environment.TickCount - Volatile.Read(ref queue.ecv)) / 1000 < stuckSeconds) {
+                if ((Environment.TickCount - Volatile.Read(ref queue.startTick)) / 1000 < stuckSeconds) {
                     return false;
                 }
 
                 // The key is removed first so queueFor builds a fresh queue under it. Waiting
                 // actions move across before the old queue is stopped.
                 queues.Remove(key);
-                hl scopePoller = queueFor(owner);
-                while (queue.ect.TryTake(out Action action)) {
-                    scopePoller.ect.TryEnqueue(action);
+                PollQueue scopePoller = queueFor(owner);
+                while (queue.worker.TryTake(out Action action)) {
+                    scopePoller.worker.TryEnqueue(action);
                 }
 
-                queue.ect.Stop(false);
+                queue.worker.Stop(false);
                 return true;
             }
         }
@@ -230,13 +230,13 @@ namespace SOLNOTEC.Support {
                 return 0;
             }
 
-            int num = manual ? minimum : interval;
-            int num2 = Math.Max(num, backoffMaximum);
-            int num3 = num;
-            for (int i = 1; i < failures && num3 < num2; num3 = Math.Min(num2, num3 * 2), i++) {
+            int start = manual ? minimum : interval;
+            int cap = Math.Max(start, backoffMaximum);
+            int seconds = start;
+            for (int i = 1; i < failures && seconds < cap; seconds = Math.Min(cap, seconds * 2), i++) {
             }
 
-            return num3;
+            return seconds;
         }
 
         private int arm(int seconds) {
@@ -249,9 +249,9 @@ namespace SOLNOTEC.Support {
 
             // disarm bumps generation, so a callback from an earlier timer sees a different number
             // and does nothing.
-            int num = generation;
-            timer = new SOLNOTECTimer(delegate { this.timerElapsed(num); }, seconds, true, false);
-            return num;
+            int armed = generation;
+            timer = new SOLNOTECTimer(delegate { this.timerElapsed(armed); }, seconds, true, false);
+            return armed;
         }
 
         private void disarm() {
@@ -338,14 +338,14 @@ namespace SOLNOTEC.Support {
             trigger(true);
         }
 
-        private sealed class hl {
-            public PCQueue<Action> ect;
-            public int ecu;
-            public int ecv;
+        private sealed class PollQueue {
+            public PCQueue<Action> worker;
+            public int busy;
+            public int startTick;
         }
 
-        private sealed partial class hm {
-            public hl ecw;
+        private sealed partial class QueueRunner {
+            public PollQueue pollQueue;
         }
     }
 }
