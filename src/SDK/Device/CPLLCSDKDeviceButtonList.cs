@@ -19,13 +19,11 @@ namespace SOLNOTEC.SDK.Device {
         }
 
         protected virtual CPLLCSDKExtensionUIButtonList newList(string item, int number) {
-            return new CPLLCSDKExtensionUIButtonList(eoj(), eok().coverType, 100, item, number);
+            return new CPLLCSDKExtensionUIButtonList(getOwner(), getOwner().coverType, 100, item, number);
         }
 
-        protected SOLNOTECListButtonsDevice bcm() { return device; }
+        protected SOLNOTECListButtonsDevice getDevice() { return device; }
 
-        protected ICPLLCOwner eoj() { return owner; }
-
-        protected ICPLLCOwner eok() { return owner; }
+        protected ICPLLCOwner getOwner() { return owner; }
     }
 }
