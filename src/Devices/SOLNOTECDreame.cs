@@ -15,7 +15,7 @@ namespace SOLNOTEC.Devices
 	public class SOLNOTECDreame : SOLNOTECBaseActions
 	{
 		private SOLNOTECPolling m_Polling;
-		private SOLNOTECTimer m_Snaper;
+		private SOLNOTECTimer m_Reporter;
 		private SOLNOTECTimer m_Renewal;
 		//是否在同步心跳
 		private bool m_Syncing;
@@ -39,11 +39,11 @@ namespace SOLNOTEC.Devices
 		//设备到连接表
 		private readonly Dictionary<string, DreameMqtt> m_Brokers = new Dictionary<string, DreameMqtt>();
 		//尚未报告的设备
-		private readonly HashSet<string> m_Available = new HashSet<string>();
+		private readonly HashSet<string> m_Unreported = new HashSet<string>();
 		//等待重刷的设备
-		private readonly HashSet<string> m_Activated = new HashSet<string>();
+		private readonly HashSet<string> m_AwaitingRefresh = new HashSet<string>();
 		//已重刷设备
-		private readonly HashSet<string> m_Revived = new HashSet<string>();
+		private readonly HashSet<string> m_FullyRead = new HashSet<string>();
 		//登录用的口令
 		private string m_Password = string.Empty;
 		//最后的刷新时间
@@ -153,16 +153,16 @@ namespace SOLNOTEC.Devices
 					}
 					syncStored();
 					//获取设备清单
-					List<DreameRobotInfo> r0 = m_Cloud.readRobots(out bool r);
-					if (r0 == null && r)
+					List<DreameRobotInfo> robots = m_Cloud.readRobots(out bool auth);
+					if (robots == null && auth)
 					{
 						if (m_Cloud.renew() || syncToken())
 						{
 							syncStored();
-							r0 = m_Cloud.readRobots(out r);
+							robots = m_Cloud.readRobots(out auth);
 						}
 					}
-					if (r0 == null)
+					if (robots == null)
 					{
 						onError?.Invoke(SOLNOTECLegacy.u8_511 + m_Cloud.lastError + SOLNOTECLegacy.u8_1025);
 						return false;
@@ -174,7 +174,7 @@ namespace SOLNOTEC.Devices
 					isLinked = true;
 					isOnline = true;
 					//读取到设备首次入库
-					foreach (var v in r0)
+					foreach (var v in robots)
 					{
 						applyRobot(v);
 					}
@@ -190,8 +190,8 @@ namespace SOLNOTEC.Devices
 						{
 							return false;
 						}
-						m_Snaper?.Dispose();
-						m_Snaper = new SOLNOTECTimer(onSnaper, 30, false, false);
+						m_Reporter?.Dispose();
+						m_Reporter = new SOLNOTECTimer(onReportRemaining, 30, false, false);
 						m_Polling?.Dispose();
 						m_Polling = new SOLNOTECPolling();
 						m_Polling.onTimedout = onPolling;
@@ -247,29 +247,29 @@ namespace SOLNOTEC.Devices
 				{
 					return;
 				}
-				if (!this.Devices.TryGetValue(v.did, out DreameVacuum x))
+				if (!this.Devices.TryGetValue(v.did, out DreameVacuum device))
 				{
 					//首次打入库表
-					x = new DreameVacuum(v);
-					x.onConsole = onConsole;
-					x.onException = onException;
-					x.onAlert = onMessage;
-					this.Devices[v.did] = x;
-					m_Available.Add(v.did);
+					device = new DreameVacuum(v);
+					device.onConsole = onConsole;
+					device.onException = onException;
+					device.onAlert = onMessage;
+					this.Devices[v.did] = device;
+					m_Unreported.Add(v.did);
 				}
 				else
 				{
 					//更新基本信息
-					x.setInfo(v);
+					device.setInfo(v);
 				}
-				x.send = (y, z) => sendRequest(x, y, z);
+				device.send = (method, parameters) => sendRequest(device, method, parameters);
 			}
 		}
 		//增加代理设备
 		private void initDevice(DreameVacuum v)
 		{
 			onConsole?.Invoke(SOLNOTECLegacy.u8_1035 + v.Name);
-			DreameMqtt x;
+			DreameMqtt broker;
 			lock (m_Mutex)
 			{
 				if (m_Disposing)
@@ -277,24 +277,24 @@ namespace SOLNOTEC.Devices
 					return;
 				}
 				//如果是首次加入
-				if (!m_Brokers.TryGetValue(v.info.did, out x))
+				if (!m_Brokers.TryGetValue(v.info.did, out broker))
 				{
-					string d = v.info.did;
-					x = new DreameMqtt();
-					x.onConsole = onConsole;
-					x.onException = onException;
-					x.onChanged = onPublish;
-					x.onReady = isOk => onQuick(d, isOk);
-					x.onRefused = onFault;
-					m_Brokers[d] = x;
+					string did = v.info.did;
+					broker = new DreameMqtt();
+					broker.onConsole = onConsole;
+					broker.onException = onException;
+					broker.onChanged = onPublish;
+					broker.onReady = isOk => onBrokerReady(did, isOk);
+					broker.onRefused = onFault;
+					m_Brokers[did] = broker;
 				}
 			}
 			//推送服务器地址
-			string h = mqttAddress.Length > 0 ? mqttAddress : v.info.host;
+			string host = mqttAddress.Length > 0 ? mqttAddress : v.info.host;
 			//连接到服务器
-			if (h.Length == 0 || !x.Link(h, v.info, m_Cloud.session, deviceOwner(v.info)))
+			if (host.Length == 0 || !broker.Link(host, v.info, m_Cloud.session, deviceOwner(v.info)))
 			{
-				onConsole?.Invoke(SOLNOTECLegacy.u8_1171 + v.Name + SOLNOTECLegacy.u8_1222 + h + SOLNOTECLegacy.u8_1181);
+				onConsole?.Invoke(SOLNOTECLegacy.u8_1171 + v.Name + SOLNOTECLegacy.u8_1222 + host + SOLNOTECLegacy.u8_1181);
 			}
 		}
 		//报告新设备
@@ -302,7 +302,7 @@ namespace SOLNOTEC.Devices
 		{
 			lock (m_Mutex)
 			{
-				if (m_Disposing || !m_Available.Remove(v.info.did))
+				if (m_Disposing || !m_Unreported.Remove(v.info.did))
 				{
 					return;
 				}
@@ -311,37 +311,36 @@ namespace SOLNOTEC.Devices
 			onAdd?.Invoke(v);
 		}
 		//查询是否尚未报告
-		private bool isAvailable(DreameVacuum v)
+		private bool isUnreported(DreameVacuum v)
 		{
 			lock (m_Mutex)
 			{
-				return m_Available.Contains(v.info.did);
+				return m_Unreported.Contains(v.info.did);
 			}
 		}
 		//发送数据
-		private string sendRequest(DreameVacuum v, string m, JToken p)
+		private string sendRequest(DreameVacuum v, string method, JToken parameters)
 		{
-			onConsole?.Invoke(SOLNOTECLegacy.u8_1201 + v.Name + SOLNOTECLegacy.u8_999 + m);
+			onConsole?.Invoke(SOLNOTECLegacy.u8_1201 + v.Name + SOLNOTECLegacy.u8_999 + method);
 			//发送数据
-			JToken r0 = m_Cloud.send(v.info, m, p, out string rr);
-			onSended(v, rr);
-			if (r0 != null && m == SOLNOTECLegacy.u8_1251)
+			JToken result = m_Cloud.send(v.info, method, parameters, out string error);
+			onSent(v, error);
+			if (result != null && method == SOLNOTECLegacy.u8_1251)
 			{
 				//检查获取动作
-				JToken r6 = (r0 as JArray)?.FirstOrDefault()?[SOLNOTECLegacy.u8_341];
-				string r7 = DreameText.str(r6);
-				if (r7.Length > 0 && r7 != SOLNOTECLegacy.u8_999)
+				string code = DreameText.str((result as JArray)?.FirstOrDefault()?[SOLNOTECLegacy.u8_341]);
+				if (code.Length > 0 && code != SOLNOTECLegacy.u8_999)
 				{
-					return SOLNOTECLegacy.u8_1241 + r7 + SOLNOTECLegacy.u8_1171;
+					return SOLNOTECLegacy.u8_1241 + code + SOLNOTECLegacy.u8_1171;
 				}
 			}
-			if (r0 != null && m == SOLNOTECLegacy.u8_1231)
+			if (result != null && method == SOLNOTECLegacy.u8_1231)
 			{
 				//检查设置动作
-				string r8 = DreameText.str(r0[SOLNOTECLegacy.u8_341]);
-				if (r8.Length > 0 && r8 != SOLNOTECLegacy.u8_999)
+				string code = DreameText.str(result[SOLNOTECLegacy.u8_341]);
+				if (code.Length > 0 && code != SOLNOTECLegacy.u8_999)
 				{
-					return SOLNOTECLegacy.u8_1241 + r8 + SOLNOTECLegacy.u8_1171;
+					return SOLNOTECLegacy.u8_1241 + code + SOLNOTECLegacy.u8_1171;
 				}
 				//稍后重读设备状态
 				SOLNOTECTimer t = null;
@@ -351,30 +350,30 @@ namespace SOLNOTEC.Devices
 					initDevice(v, false);
 				}, 3, false, false);
 			}
-			return r0 == null ? rr : string.Empty;
+			return result == null ? error : string.Empty;
 		}
 		//处理发送结果
-		private void onSended(DreameVacuum v, string m)
+		private void onSent(DreameVacuum v, string error)
 		{
-			onConsole?.Invoke(SOLNOTECLegacy.u8_1191 + v.Name + SOLNOTECLegacy.u8_999 + m);
+			onConsole?.Invoke(SOLNOTECLegacy.u8_1191 + v.Name + SOLNOTECLegacy.u8_999 + error);
 			if (m_Disposing)
 			{
 				return;
 			}
 			//如果被踢下线
-			if (m == SOLNOTECLegacy.u8_1181 || m == SOLNOTECLegacy.u8_947)
+			if (error == SOLNOTECLegacy.u8_1181 || error == SOLNOTECLegacy.u8_947)
 			{
 				if (v.isAvailable)
 				{
 					v.setOnline(false);
-					if (!isAvailable(v))
+					if (!isUnreported(v))
 					{
 						onUpdate?.Invoke(v);
 					}
 				}
 			}
 			//同步访问令牌
-			if (m == SOLNOTECLegacy.u8_1121)
+			if (error == SOLNOTECLegacy.u8_1121)
 			{
 				syncCloud();
 			}
@@ -399,35 +398,35 @@ namespace SOLNOTEC.Devices
 			}
 		}
 		//再次引导
-		private void onQuick(string k, bool v)
+		private void onBrokerReady(string did, bool ready)
 		{
-			onConsole?.Invoke($"onQuick({k},{v})");
-			DreameVacuum v1;
+			onConsole?.Invoke($"onBrokerReady({did},{ready})");
+			DreameVacuum device;
 			lock (m_Mutex)
 			{
-				if (!v)
+				if (!ready)
 				{
 					//设置重刷标志
-					m_Activated.Add(k);
+					m_AwaitingRefresh.Add(did);
 					return;
 				}
 				//如果断线后未重刷
-				if (!m_Activated.Remove(k))
+				if (!m_AwaitingRefresh.Remove(did))
 				{
 					return;
 				}
-				this.Devices.TryGetValue(k, out v1);
+				this.Devices.TryGetValue(did, out device);
 			}
 			//线程池排队去重刷数据
-			if (v1 != null)
+			if (device != null)
 			{
-				ThreadPool.QueueUserWorkItem(_ => initDevice(v1, false));
+				ThreadPool.QueueUserWorkItem(_ => initDevice(device, false));
 			}
 		}
 		//读取属性
-		private bool initDevice(DreameVacuum v, bool s)
+		private bool initDevice(DreameVacuum v, bool full)
 		{
-			onConsole?.Invoke($"initDevice({v.Name},{s})");
+			onConsole?.Invoke($"initDevice({v.Name},{full})");
 			if (m_Disposing)
 			{
 				return false;
@@ -437,27 +436,27 @@ namespace SOLNOTEC.Devices
 				//首次读取时强制刷新
 				lock (m_Mutex)
 				{
-					s |= !m_Revived.Contains(v.info.did);
+					full |= !m_FullyRead.Contains(v.info.did);
 				}
 				//获取设备属性
-				Dictionary<string, JToken> r1 = m_Cloud.getProperties(v.info, DreameVacuum.stateProps, out string r0);
+				Dictionary<string, JToken> values = m_Cloud.getProperties(v.info, DreameVacuum.stateProps, out string error);
 				//如果读取失败
-				onSended(v, r0);
-				if (r1 == null)
+				onSent(v, error);
+				if (values == null)
 				{
 					//如果不是令牌导致的
-					if (r0 != SOLNOTECLegacy.u8_1121 && v.isAvailable)
+					if (error != SOLNOTECLegacy.u8_1121 && v.isAvailable)
 					{
 						//标记离线
 						v.setOnline(false);
 						//如果已经报告过
-						if (!isAvailable(v))
+						if (!isUnreported(v))
 						{
 							onUpdate?.Invoke(v);
 						}
 					}
 					//如果需要重刷
-					if (s)
+					if (full)
 					{
 						reportDevice(v);
 					}
@@ -468,29 +467,29 @@ namespace SOLNOTEC.Devices
 					v.setOnline(true);
 				}
 				//赋值到属性表
-				bool cr = v.apply(r1);
+				bool changed = v.apply(values);
 				//如果需要提取数据
-				if (s)
+				if (full)
 				{
 					//提取耗材数据
-					Dictionary<string, JToken> r3 = m_Cloud.getProperties(v.info, DreameVacuum.lifeProps, out r0);
-					if (r3 != null)
+					Dictionary<string, JToken> consumables = m_Cloud.getProperties(v.info, DreameVacuum.lifeProps, out error);
+					if (consumables != null)
 					{
-						v.apply(r3);
+						v.apply(consumables);
 					}
 					//提取房间数据
-					initDeviceTask(v);
+					initDeviceRooms(v);
 					//加入重刷数组
 					lock (m_Mutex)
 					{
-						m_Revived.Add(v.info.did);
+						m_FullyRead.Add(v.info.did);
 					}
 					//报告新设备
 					reportDevice(v);
 				}
-				if (cr || s)
+				if (changed || full)
 				{
-					if (!isAvailable(v))
+					if (!isUnreported(v))
 					{
 						onUpdate?.Invoke(v);
 					}
@@ -504,47 +503,47 @@ namespace SOLNOTEC.Devices
 			return false;
 		}
 		//读取房间数据
-		private void initDeviceTask(DreameVacuum v)
+		private void initDeviceRooms(DreameVacuum v)
 		{
 			onConsole?.Invoke(SOLNOTECLegacy.u8_1334 + v.Name);
 			try
 			{
 				//获取对象名称
-				string r0 = m_Cloud.objectName(v.info);
+				string name = m_Cloud.objectName(v.info);
 				//如果没取到
-				if (r0.Length == 0)
+				if (name.Length == 0)
 				{
 					//按默认规则拼接对象名
-					r0 = $"{v.info.model}{SOLNOTECLegacy.u8_1343}{deviceOwner(v.info)}{SOLNOTECLegacy.u8_1343}{v.info.did}{SOLNOTECLegacy.u8_1352}";
+					name = $"{v.info.model}{SOLNOTECLegacy.u8_1343}{deviceOwner(v.info)}{SOLNOTECLegacy.u8_1343}{v.info.did}{SOLNOTECLegacy.u8_1352}";
 				}
 				//拆分索引
-				string r2 = string.Empty;
-				int r3 = r0.IndexOf(',');
-				if (r3 >= 0)
+				string index = string.Empty;
+				int comma = name.IndexOf(',');
+				if (comma >= 0)
 				{
-					r2 = r0.Substring(r3 + 1);
-					r0 = r0.Substring(0, r3);
+					index = name.Substring(comma + 1);
+					name = name.Substring(0, comma);
 				}
 				//读取地图数据
-				string r1 = m_Cloud.mapFile(v.info, r0);
+				string map = m_Cloud.mapFile(v.info, name);
 				//如果取地图文件失败
-				if (string.IsNullOrEmpty(r1))
+				if (string.IsNullOrEmpty(map))
 				{
 					onConsole?.Invoke(SOLNOTECLegacy.u8_1171 + v.Name + SOLNOTECLegacy.u8_1363);
 					return;
 				}
 				//如果不是新格式
-				if (r2.Length > 0 && r1.IndexOf(',') < 0)
+				if (index.Length > 0 && map.IndexOf(',') < 0)
 				{
 					//格式兼容性修复
-					r1 = r1 + SOLNOTECLegacy.u8_1374 + r2;
+					map = map + SOLNOTECLegacy.u8_1374 + index;
 				}
 				//读取到房间数组
-				List<Tuple<int, string>> r4 = DreameMap.rooms(r1, v.info.code, onConsole);
-				if (r4 != null && r4.Count > 0)
+				List<Tuple<int, string>> rooms = DreameMap.rooms(map, v.info.code, onConsole);
+				if (rooms != null && rooms.Count > 0)
 				{
 					//存储房间数组
-					v.applyRooms(r4);
+					v.applyRooms(rooms);
 				}
 			}
 			catch (Exception e)
@@ -553,30 +552,30 @@ namespace SOLNOTEC.Devices
 			}
 		}
 		//收到推送
-		private void onPublish(string k, JArray v)
+		private void onPublish(string did, JArray changes)
 		{
-			onConsole?.Invoke(SOLNOTECLegacy.u8_1384 + k);
-			DreameVacuum r1;
+			onConsole?.Invoke(SOLNOTECLegacy.u8_1384 + did);
+			DreameVacuum device;
 			lock (m_Mutex)
 			{
-				this.Devices.TryGetValue(k, out r1);
+				this.Devices.TryGetValue(did, out device);
 			}
-			if (r1 == null)
+			if (device == null)
 			{
 				return;
 			}
-			if (r1.apply(v) && !isAvailable(r1))
+			if (device.apply(changes) && !isUnreported(device))
 			{
-				onUpdate?.Invoke(r1);
+				onUpdate?.Invoke(device);
 			}
 		}
 		//预定下次更新
 		private void scheduleRenewal()
 		{
 			//计算有效期限
-			long r = m_Cloud.session.expires - DateTimeOffset.UtcNow.ToUnixTimeSeconds() - 600;
+			long left = m_Cloud.session.expires - DateTimeOffset.UtcNow.ToUnixTimeSeconds() - 600;
 			//计算保险时间
-			int r0 = (int)Math.Max(60, Math.Min(r, 604800));
+			int seconds = (int)Math.Max(60, Math.Min(left, 604800));
 			lock (m_Mutex)
 			{
 				if (m_Disposing)
@@ -584,7 +583,7 @@ namespace SOLNOTEC.Devices
 					return;
 				}
 				m_Renewal?.Dispose();
-				m_Renewal = new SOLNOTECTimer(onRenewal, r0, false, false);
+				m_Renewal = new SOLNOTECTimer(onRenewal, seconds, false, false);
 			}
 		}
 		//立即同步缓存
@@ -597,17 +596,17 @@ namespace SOLNOTEC.Devices
 				{
 					return;
 				}
-				double r = (DateTime.UtcNow - m_Refreshed).TotalSeconds;
+				double elapsed = (DateTime.UtcNow - m_Refreshed).TotalSeconds;
 				m_Syncing = true;
-				if (r < m_Delay)
+				if (elapsed < m_Delay)
 				{
 					m_Renewal?.Dispose();
-					m_Renewal = new SOLNOTECTimer(onRenewal, (int)(m_Delay - r) + 1, false, false);
+					m_Renewal = new SOLNOTECTimer(onRenewal, (int)(m_Delay - elapsed) + 1, false, false);
 					m_Delay = Math.Min(m_Delay * 2, 21600);
 					return;
 				}
 			}
-			ThreadPool.QueueUserWorkItem(onSeize);
+			ThreadPool.QueueUserWorkItem(renewalCallback);
 		}
 		//更新时的函数
 		private void onRenewal()
@@ -663,25 +662,25 @@ namespace SOLNOTEC.Devices
 				foreach (var v in m_Cloud.readRobots(out _) ?? new List<DreameRobotInfo>())
 				{
 					//检查设备是否还在
-					bool q;
+					bool known;
 					lock (m_Mutex)
 					{
-						q = this.Devices.ContainsKey(v.did);
+						known = this.Devices.ContainsKey(v.did);
 					}
 					//入库新设备
 					applyRobot(v);
 					//如果是设备刚刚首次上线
-					if (!q)
+					if (!known)
 					{
-						DreameVacuum u;
+						DreameVacuum device;
 						lock (m_Mutex)
 						{
-							this.Devices.TryGetValue(v.did, out u);
+							this.Devices.TryGetValue(v.did, out device);
 						}
 						//读取新设备属性
-						if (u != null)
+						if (device != null)
 						{
-							ThreadPool.QueueUserWorkItem(_ => initDevice(u, false));
+							ThreadPool.QueueUserWorkItem(_ => initDevice(device, false));
 						}
 					}
 				}
@@ -712,17 +711,17 @@ namespace SOLNOTEC.Devices
 		{
 			onConsole?.Invoke(SOLNOTECLegacy.u8_1454);
 			//立刻清理数据
-			List<DreameMqtt> r2;
+			List<DreameMqtt> brokers;
 			lock (m_Mutex)
 			{
 				m_Disposing = true;
-				m_Snaper?.Dispose();
+				m_Reporter?.Dispose();
 				m_Polling?.Dispose();
 				m_Renewal?.Dispose();
-				r2 = m_Brokers.Values.ToList();
+				brokers = m_Brokers.Values.ToList();
 				m_Brokers.Clear();
 			}
-			foreach (var v in r2)
+			foreach (var v in brokers)
 			{
 				v.Dispose();
 			}
@@ -731,7 +730,7 @@ namespace SOLNOTEC.Devices
 			base.Dispose();
 		}
 		//报告剩余设备
-		private void onSnaper()
+		private void onReportRemaining()
 		{
 			foreach (var p in getDevices())
 			{
@@ -750,7 +749,7 @@ namespace SOLNOTEC.Devices
 			syncCloud();
 		}
 		//线程池回调
-		private void onSeize(object v)
+		private void renewalCallback(object v)
 		{
 			onRenewal();
 		}
