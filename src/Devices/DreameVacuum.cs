@@ -9,7 +9,7 @@ namespace SOLNOTEC.Devices {
 
     public class DreameVacuum : SOLNOTECApplianceDevice {
 
-        // MARK: task Constants
+        // MARK: Constants
 
         public const string cWholeHome = "Whole Home";
         public const string cSuction = "suction";
@@ -20,14 +20,14 @@ namespace SOLNOTEC.Devices {
         public const string cLocate = "locate";
         public const string cOtherError = "Other Error";
 
-        // MARK: task State
+        // MARK: State
 
-        private readonly object cJail = new object();
+        private readonly object cSync = new object();
 
-        private DreameRobotInfo cRaw;
+        private DreameRobotInfo cInfo;
 
         private readonly Dictionary<string, int> cRooms = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
-        private readonly Dictionary<string, int> cFacts = new Dictionary<string, int>();
+        private readonly Dictionary<string, int> cConsumables = new Dictionary<string, int>();
         private int cBattery;
         private int cState;            // (siid 2, piid 1)
         private int cTask;             // (siid 4, piid 1)
@@ -161,17 +161,17 @@ namespace SOLNOTEC.Devices {
             calculateState();
         }
 
-        // MARK: is Info
+        // MARK: Info
 
         public DreameRobotInfo info {
-            get { return cRaw; }
+            get { return cInfo; }
         }
 
         private void storeInfo(DreameRobotInfo b) {
-            cRaw = b;
+            cInfo = b;
         }
 
-        // MARK: is Battery
+        // MARK: Battery
         public int battery {
             get { return cBattery; }
         }
@@ -182,14 +182,14 @@ namespace SOLNOTEC.Devices {
         // the Dreame error code now to surface — 0 when clear
         public int error { get { return cError; } }
 
-        // MARK: is Set
+        // MARK: Set
 
         /// <summary>
         /// Replaces the robot info and takes over its name when it has one.
         /// </summary>
         public void setInfo(DreameRobotInfo fresh) {
             onConsole?.Invoke("DreameVacuum " + Name + " info");
-            lock (cJail) {
+            lock (cSync) {
                 storeInfo(fresh);
                 if (fresh.name.Length > 0) {
                     Name = fresh.name;
@@ -202,7 +202,7 @@ namespace SOLNOTEC.Devices {
         /// </summary>
         public void setOnline(bool online) {
             onConsole?.Invoke(string.Format("{0} online={1}", Name, online));
-            lock (cJail) {
+            lock (cSync) {
                 isAvailable = online;
                 calculateState();
             }
@@ -217,10 +217,10 @@ namespace SOLNOTEC.Devices {
             if (values == null || values.Count == 0) {
                 return false;
             }
-            string before, key = null;
+            string before, alert = null;
             int? value;
             bool changed;
-            lock (cJail) {
+            lock (cSync) {
                 before = ToString();
                 try {
                     foreach (KeyValuePair<string, JToken> b in values) {
@@ -238,8 +238,8 @@ namespace SOLNOTEC.Devices {
                             cError = error;
                             if (error != 0) {
                                 string named;
-                                key = cErrors.TryGetValue(error, out named) ? named : cOtherError;
-                                lastAlert = key;
+                                alert = cErrors.TryGetValue(error, out named) ? named : cOtherError;
+                                lastAlert = alert;
                                 lastAlertTime = DateTime.Now;
                             }
                             break;
@@ -273,19 +273,19 @@ namespace SOLNOTEC.Devices {
 
                         case "9.2":
                             if (value.HasValue) {
-                                cFacts["Main Brush"] = value.Value;
+                                cConsumables["Main Brush"] = value.Value;
                             }
                             break;
 
                         case "10.2":
                             if (value.HasValue) {
-                                cFacts["Side Brush"] = value.Value;
+                                cConsumables["Side Brush"] = value.Value;
                             }
                             break;
 
                         case "11.1":
                             if (value.HasValue) {
-                                cFacts["Filter"] = value.Value;
+                                cConsumables["Filter"] = value.Value;
                             }
                             break;
 
@@ -301,8 +301,8 @@ namespace SOLNOTEC.Devices {
                 }
                 changed = ToString() != before;
             }
-            if (key != null) {
-                onAlert?.Invoke(this, key);
+            if (alert != null) {
+                onAlert?.Invoke(this, alert);
             }
             return changed;
         }
@@ -311,7 +311,7 @@ namespace SOLNOTEC.Devices {
         /// Decodes a property stream — [{"siid":…,"piid":…,"value":…}, …] — skipping
         /// elements without a "value", and applies it.
         /// </summary>
-        public bool apply(Newtonsoft.Json.Linq.JArray changes) {
+        public bool apply(JArray changes) {
             onConsole?.Invoke(string.Format("{0} apply={1} changes", Name, (changes == null ? 0 : changes.Count)));
             Dictionary<string, JToken> values = new Dictionary<string, JToken>();
             foreach (JToken b in (changes ?? new JArray())) {
@@ -329,7 +329,7 @@ namespace SOLNOTEC.Devices {
         /// </summary>
         public void applyRooms(List<Tuple<int, string>> rooms) {
             onConsole?.Invoke(string.Format("{0} rooms={1}", Name, rooms.Count));
-            lock (cJail) {
+            lock (cSync) {
                 cRooms.Clear();
                 string name;
                 foreach (Tuple<int, string> b in rooms) {
@@ -347,7 +347,7 @@ namespace SOLNOTEC.Devices {
             }
         }
 
-        // MARK: task Computed Properties
+        // MARK: Computed Properties
 
         /// <summary>
         /// The display name of a robot state (siid 2, piid 1).
@@ -468,7 +468,7 @@ namespace SOLNOTEC.Devices {
             if (battery > 0) {
                 lines.Add(string.Format("{0}% battery", battery));
             }
-            foreach (KeyValuePair<string, int> b in cFacts) {
+            foreach (KeyValuePair<string, int> b in cConsumables) {
                 lines.Add(string.Format("{0} — {1}", b.Key, b.Value));
             }
             lines.Add("model — " + Model);
@@ -482,11 +482,11 @@ namespace SOLNOTEC.Devices {
         public override void setStart() {
             onConsole?.Invoke("DreameVacuum " + Name + " setStart program=" + program);
             bool pause;
-            JArray spot;
+            JArray selects;
             bool hasRoom;
             int room, suction, water;
 
-            lock (cJail) {
+            lock (cSync) {
                 pause = status == SOLNOTECApplianceStatus.paused;
                 hasRoom = cRooms.TryGetValue(program ?? string.Empty, out room);
                 suction = cSuctionLevel.GetValueOrDefault(1);
@@ -500,10 +500,10 @@ namespace SOLNOTEC.Devices {
                 call(2, 1, null);
                 return;
             }
-            spot = new JArray();
-            spot.Add(new JArray(room, 1, suction, water, 1));
+            selects = new JArray();
+            selects.Add(new JArray(room, 1, suction, water, 1));
             JObject obj = new JObject();
-            obj.Add("selects", spot);
+            obj.Add("selects", selects);
             string commandJson = obj.ToString(Formatting.None);
             call(4, 1, new JArray(
                 new JObject() { { "piid", 1 }, { "value", 18 } },
@@ -517,7 +517,7 @@ namespace SOLNOTEC.Devices {
 
         public override void setProgram(string name) {
             onConsole?.Invoke("DreameVacuum " + Name + " setProgram=" + name);
-            lock (cJail) {
+            lock (cSync) {
                 if (programs.Contains(name)) {
                     program = name;
                 }
@@ -548,14 +548,14 @@ namespace SOLNOTEC.Devices {
 
         public override void setMode(string id, string choice) {
             onConsole?.Invoke("DreameVacuum " + Name + " setMode=" + id + ", " + choice);
-            int token = id == cSuction ? 4 : id == cWater ? 5 : 0;
-            int choices = id == cSuction ? Array.IndexOf<string>(cSuctionLevels, choice) : id == cWater ? Array.IndexOf<string>(cWaterLevels, choice) : -1;
-            if (token == 0 || choices < (id == cWater ? 1 : 0)) {
+            int piid = id == cSuction ? 4 : id == cWater ? 5 : 0;
+            int level = id == cSuction ? Array.IndexOf(cSuctionLevels, choice) : id == cWater ? Array.IndexOf(cWaterLevels, choice) : -1;
+            if (piid == 0 || level < (id == cWater ? 1 : 0)) {
                 return;
             }
-            string answer = send != null ? send("set_properties", new JArray(new JObject() { { "did", info.did }, { "siid", 4 }, { "piid", token }, { "value", choices } })) : null;
+            string answer = send != null ? send("set_properties", new JArray(new JObject() { { "did", info.did }, { "siid", 4 }, { "piid", piid }, { "value", level } })) : null;
             if (answer == string.Empty) {
-                apply(new Dictionary<string, JToken>() { { string.Format("4.{0}", token), choices } });
+                apply(new Dictionary<string, JToken>() { { string.Format("4.{0}", piid), level } });
             }
         }
 
