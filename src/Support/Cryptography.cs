@@ -361,7 +361,7 @@ namespace SOLNOTEC.Support
 				this.privateStopTimer();
 				if (target != this._uShortValue)
 				{
-					double num = 2000.0 / (double)Math.Abs((int)(target - this._uShortValue));
+					double num = 2000.0 / Math.Abs(target - this._uShortValue);
 					int increment = 1;
 					if (num < 150.0)
 					{
@@ -436,7 +436,7 @@ namespace SOLNOTEC.Support
 			{
 				return Crestron100Percent;
 			}
-			return (ushort)(percentage * 658);
+			return (ushort)(percentage * Crestron1Percent);
 		}
 
 		/// <summary>
@@ -450,7 +450,7 @@ namespace SOLNOTEC.Support
 			{
 				return 100;
 			}
-			return (ushort)(((float)percentage / 658f) + 0.5f);
+			return (ushort)(((float)percentage / Crestron1Percent) + 0.5f);
 		}
 
 		/// <summary>
@@ -524,7 +524,7 @@ namespace SOLNOTEC.Support
 			lock (this.propsLock)
 			{
 				this.privateStopTimer();
-				if (this.GoOffWithRaise(RaiseFlag))
+				if (this.Step(RaiseFlag))
 				{
 					int id = this._OperationId;
 					this._OperationTimer = new System.Timers.Timer(Math.Max((int)this.startTimer, 1));
@@ -533,9 +533,9 @@ namespace SOLNOTEC.Support
 					{
 						lock (this.propsLock)
 						{
-							if ((this._OperationId == id) && this.GoOffWithRaise(RaiseFlag))
+							if ((this._OperationId == id) && this.Step(RaiseFlag))
 							{
-								int to = (int)((RaiseFlag ? (this.Min - this._uShortValue) : (this.Max - this._uShortValue)) * this.incrementTimer);
+								int to = (RaiseFlag ? (this.Min - this._uShortValue) : (this.Max - this._uShortValue)) * this.incrementTimer;
 								if (to < 0)
 								{
 									to = -to;
@@ -563,7 +563,7 @@ namespace SOLNOTEC.Support
 		/// </summary>
 		/// <param name="raise">true to raise, false to lower</param>
 		/// <returns>should the timer continue</returns>
-		private bool GoOffWithRaise(bool raise)
+		private bool Step(bool raise)
 		{
 			ushort previousValue = this._uShortValue;
 			ushort nextValue;
@@ -589,11 +589,9 @@ namespace SOLNOTEC.Support
 				try
 				{
 					ushort value;
-					object syncRoot;
 					for (; ; )
 					{
-						syncRoot = this.propsLock;
-						lock (syncRoot)
+						lock (this.propsLock)
 						{
 							if (this._OperationCounter == this._OutputCounter)
 							{
@@ -619,8 +617,7 @@ namespace SOLNOTEC.Support
 				{
 					System.Threading.Volatile.Write(ref _OutputSessions, 0);
 				}
-				object syncCheck = propsLock;
-				lock (syncCheck)
+				lock (propsLock)
 				{
 					if (_OperationCounter == _OutputCounter)
 					{
