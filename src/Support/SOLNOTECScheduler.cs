@@ -76,11 +76,11 @@ namespace SOLNOTEC.Support {
                         return;
                     }
 
-                    SOLNOTECScheduleEvent cpllcscheduleEvent = new SOLNOTECScheduleEvent {
+                    SOLNOTECScheduleEvent scheduled = new SOLNOTECScheduleEvent {
                         name = name,
                         datetime = datetime
                     };
-                    insertSorted(events, cpllcscheduleEvent);
+                    insertSorted(events, scheduled);
                     // Before start, events are only recorded; scheduleStart sorts them into due
                     // and future.
                     if (!started) {
@@ -94,7 +94,7 @@ namespace SOLNOTEC.Support {
                         return;
                     }
 
-                    insertSorted(pending, cpllcscheduleEvent);
+                    insertSorted(pending, scheduled);
                     arm();
                 }
             } catch (Exception ex) {
@@ -110,7 +110,7 @@ namespace SOLNOTEC.Support {
 
                     version++;
                     pending.Clear();
-                    int num = 0;
+                    int past = 0;
                     DateTime now = DateTime.UtcNow;
                     using (List<SOLNOTECScheduleEvent>.Enumerator enumerator = events.GetEnumerator()) {
                         while (enumerator.MoveNext()) {
@@ -120,13 +120,13 @@ namespace SOLNOTEC.Support {
                             } else {
                                 // Events already past at start are only counted; they stay in
                                 // events and never fire.
-                                num++;
+                                past++;
                             }
                         }
                     }
 
                     mark(now);
-                    onConsole?.Invoke(string.Format(ae.lb(101848561), pending.Count, num));
+                    onConsole?.Invoke(string.Format(ae.lb(101848561), pending.Count, past));
                     started = true;
                     if (timer == null) {
                         // Created with no due time; arm sets it.
@@ -207,18 +207,18 @@ namespace SOLNOTEC.Support {
                     }
 
                     while (pending.Count > 0 && utc(pending[0].datetime) <= now) {
-                        SOLNOTECScheduleEvent cpllcscheduleEvent = pending[0];
-                        DateTime dateTime = utc(cpllcscheduleEvent.datetime);
+                        SOLNOTECScheduleEvent scheduled = pending[0];
+                        DateTime dateTime = utc(scheduled.datetime);
                         pending.RemoveAt(0);
                         // A due time after the projected clock but more than 2 minutes past was
                         // skipped by a forward jump. It is reported missed and kept in events; the
                         // others fire and are removed.
                         if (dateTime > previous && now - dateTime > tolerance) {
-                            onConsole?.Invoke(string.Format(ae.lb(101848128), cpllcscheduleEvent.name, cpllcscheduleEvent.datetime));
-                            (missed ?? (missed = new List<SOLNOTECScheduleEvent>())).Add(cpllcscheduleEvent);
+                            onConsole?.Invoke(string.Format(ae.lb(101848128), scheduled.name, scheduled.datetime));
+                            (missed ?? (missed = new List<SOLNOTECScheduleEvent>())).Add(scheduled);
                         } else {
-                            events.Remove(cpllcscheduleEvent);
-                            (fired ?? (fired = new List<SOLNOTECScheduleEvent>())).Add(cpllcscheduleEvent);
+                            events.Remove(scheduled);
+                            (fired ?? (fired = new List<SOLNOTECScheduleEvent>())).Add(scheduled);
                         }
                     }
                 }
@@ -226,17 +226,17 @@ namespace SOLNOTEC.Support {
                 // Callbacks run outside the lock so handlers may call back into the scheduler; a
                 // version change stops the rest.
                 if (fired != null) {
-                    foreach (SOLNOTECScheduleEvent solnoTecScheduleEvent in fired) {
+                    foreach (SOLNOTECScheduleEvent scheduled in fired) {
                         if (generation != Volatile.Read(ref version)) {
                             break;
                         }
 
-                        fire(solnoTecScheduleEvent);
+                        fire(scheduled);
                     }
                 }
 
                 if (missed != null) {
-                    foreach (SOLNOTECScheduleEvent current2 in missed) {
+                    foreach (SOLNOTECScheduleEvent scheduled in missed) {
                         if (generation != Volatile.Read(ref version)) {
                             break;
                         }
@@ -244,10 +244,10 @@ namespace SOLNOTEC.Support {
                         try {
                             Action<SOLNOTECScheduleEvent> action = this.onEventMissed;
                             if (action != null) {
-                                action(current2);
+                                action(scheduled);
                             }
                         } catch (Exception ex) {
-                            onException?.Invoke(ae.lb(101848066) + current2.name, ex);
+                            onException?.Invoke(ae.lb(101848066) + scheduled.name, ex);
                         }
                     }
                 }

@@ -23,10 +23,10 @@ namespace SOLNOTEC.Support {
             List<SOLNOTECSddpDevice> devices = new List<SOLNOTECSddpDevice>();
             try {
                 // Local port comes from the dynamic range, 49152 up to 64999.
-                int num = new Random().Next(49152, 65000);
-                string text = string.Format(ae.lb(101849055), localAddress(), num);
+                int localPort = new Random().Next(49152, 65000);
+                string request = string.Format(ae.lb(101849055), localAddress(), localPort);
                 System.Net.IPEndPoint remote = new System.Net.IPEndPoint(System.Net.IPAddress.Parse(ae.lb(101848972)), port);
-                using (SOLNOTECUdp udp = new SOLNOTECUdp(ae.lb(101848972), num, false, false, true, true)) {
+                using (SOLNOTECUdp udp = new SOLNOTECUdp(ae.lb(101848972), localPort, false, false, true, true)) {
                     udp.traceRx = false;
                     udp.onConsole = delegate(string message) {
                         this.onConsole?.Invoke(message);
@@ -39,11 +39,11 @@ namespace SOLNOTEC.Support {
                             return;
                         }
 
-                        SOLNOTECSddpDevice solnoTecSddpDevice = new SOLNOTECSddpDevice(sender.Address.ToString(), reply);
+                        SOLNOTECSddpDevice device = new SOLNOTECSddpDevice(sender.Address.ToString(), reply);
                         if (!string.IsNullOrEmpty(match)) {
                             // match is a case-sensitive substring test against four headers.
-                            bool flag = solnoTecSddpDevice.Type.Contains(match) || solnoTecSddpDevice.Manufacturer.Contains(match) || solnoTecSddpDevice.Model.Contains(match) || solnoTecSddpDevice.Driver.Contains(match);
-                            if (!flag) {
+                            bool matches = device.Type.Contains(match) || device.Manufacturer.Contains(match) || device.Model.Contains(match) || device.Driver.Contains(match);
+                            if (!matches) {
                                 return;
                             }
                         }
@@ -51,17 +51,17 @@ namespace SOLNOTEC.Support {
                         // Replies arrive on the receive thread while Search may be copying the
                         // list.
                         lock (devices) {
-                            devices.Add(solnoTecSddpDevice);
+                            devices.Add(device);
                         }
 
-                        this.onFound?.Invoke(solnoTecSddpDevice);
+                        this.onFound?.Invoke(device);
                     };
                     udp.Start();
-                    udp.Send(text, remote);
+                    udp.Send(request, remote);
                     // Sent twice, half a second apart, since a single multicast datagram can be
                     // lost.
                     Thread.Sleep(500);
-                    udp.Send(text, remote);
+                    udp.Send(request, remote);
                     Thread.Sleep(seconds * 1000);
                 }
             } catch (Exception ex) {
