@@ -251,14 +251,14 @@ namespace SOLNOTEC.Devices
         {
             onConsole?.Invoke($"Dreame.send: {robot.name} {method} {parameters?.ToString(Formatting.None)}");
             error = string.Empty;
-            var host = robot.owner.Length > 0 ? "-" + robot.owner.Split('.')[0] : string.Empty;
+            var domain = robot.owner.Length > 0 ? "-" + robot.owner.Split('.')[0] : string.Empty;
 
             // Up to two tries, each with a fresh id; the second only when the
             // cloud reported success but gave no result.
             for (int attempt = 0; attempt < 2; attempt++)
             {
                 var count = Interlocked.Increment(ref counter);
-                var r = gettingNewReply("/dreame-user-iot/iotstatus/action" + host + "/api/v3", new JObject
+                var r = gettingNewReply("/dreame-user-iot/iotstatus/action" + domain + "/api/v3", new JObject
                 {
                     ["did"] = robot.did, ["id"] = count,
                     ["data"] = new JObject { ["did"] = robot.did, ["id"] = count, ["method"] = method, ["params"] = parameters }
@@ -417,7 +417,7 @@ namespace SOLNOTEC.Devices
                 try { data = string.IsNullOrEmpty(raw) ? null : JObject.Parse(raw); } catch { }
                 r.code = DreameText.str(data?["code"]);
                 r.msg = DreameText.str(data?["message"]);
-                r.success = data?["success"]?.Type == Newtonsoft.Json.Linq.JTokenType.Boolean ? (bool)data["success"] : false;
+                r.success = data?["success"]?.Type == JTokenType.Boolean ? (bool)data["success"] : false;
 
                 if (r.status == 401 || r.status == 403 || r.code == "40005")
                 {
@@ -457,17 +457,17 @@ namespace SOLNOTEC.Devices
                 var v = p.Value;
                 switch (v.Type)
                 {
-                    case Newtonsoft.Json.Linq.JTokenType.Object:
+                    case JTokenType.Object:
                         var inner = splice((JObject)v, false);
                         parts.Add(inner.Length > 0 ? $"{p.Name}[{inner}]" : $"{p.Name}[object Object]");
                         break;
-                    case Newtonsoft.Json.Linq.JTokenType.Array:
+                    case JTokenType.Array:
                         if (top) parts.Add(p.Name + "=" + sorted(v).ToString(Formatting.None));
                         break;
-                    case Newtonsoft.Json.Linq.JTokenType.Boolean:
+                    case JTokenType.Boolean:
                         parts.Add(p.Name + "=" + ((bool)v ? "True" : "False"));
                         break;
-                    case Newtonsoft.Json.Linq.JTokenType.Null:
+                    case JTokenType.Null:
                         parts.Add(p.Name + "=null");
                         break;
                     default:
@@ -488,7 +488,7 @@ namespace SOLNOTEC.Devices
 
         public static string md5(string s)
         {
-            using (var md5 = System.Security.Cryptography.MD5.Create())
+            using (var md5 = MD5.Create())
                 return BitConverter.ToString(md5.ComputeHash(Encoding.UTF8.GetBytes(s))).Replace("-", string.Empty).ToLowerInvariant();
         }
 

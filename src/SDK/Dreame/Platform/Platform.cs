@@ -237,10 +237,10 @@ namespace SOLNOTEC.SDK.Dreame.Platform
             onConsole?.Invoke("SOLNOTEC.SDK.Dreame.Platform.onAdd() ID:" + device.ID + " Name: " + device.Name);
             try
             {
-                var pad = device as DreameVacuum;
-                if (pad == null || filterPairedDevice(device))
+                var vacuum = device as DreameVacuum;
+                if (vacuum == null || filterPairedDevice(device))
                     return;
-                var paired = new CPLLCSDKPairedAppliance(this, pad, isAppliance(), null);
+                var paired = new CPLLCSDKPairedAppliance(this, vacuum, isAppliance(), null);
                 lock (Devices)
                     Devices[device.ID] = paired;
                 establishPairedDevice(paired, device, paired.UxCategory);
